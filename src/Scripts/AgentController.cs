@@ -161,7 +161,7 @@ public class AgentController : Agent
         int takenBefore = worldController.GetCountOfJumps(OtherSide);
         WorldController.MoveReturn ret = worldController.Move(side, snum, dir);
 
-        if (ret != WorldController.MoveReturn.Ok)
+        if (ret != WorldController.MoveReturn.OK)
         {
             Debug.Log($"MOVE: {side} nnMove={nn} square={snum} move={move} move={dir} ret={ret}");
             worldController.SignalAgentDone(side);
@@ -195,10 +195,10 @@ public class AgentController : Agent
         {
             switch (dir)
             {
-                case WorldController.MoveType.MoveBotLeft:
-                case WorldController.MoveType.MoveBotRight:
-                case WorldController.MoveType.MoveTopLeft:
-                case WorldController.MoveType.MoveTopRight:
+                case WorldController.MoveType.BackLeft:
+                case WorldController.MoveType.BackRight:
+                case WorldController.MoveType.FwdLeft:
+                case WorldController.MoveType.FwdRight:
                     Reward(0.8f);
                     break;
             }
@@ -206,16 +206,16 @@ public class AgentController : Agent
 
         switch (dir)
         {
-            case WorldController.MoveType.MoveBotLeft:
-            case WorldController.MoveType.MoveBotRight:
-            case WorldController.MoveType.MoveTopLeft:
-            case WorldController.MoveType.MoveTopRight:
+            case WorldController.MoveType.BackLeft:
+            case WorldController.MoveType.BackRight:
+            case WorldController.MoveType.FwdLeft:
+            case WorldController.MoveType.FwdRight:
                 Reward(-0.1f); // if a normal move
                 break;
-            case WorldController.MoveType.JumpBotLeft:
-            case WorldController.MoveType.JumpBotRight:
-            case WorldController.MoveType.JumpTopLeft:
-            case WorldController.MoveType.JumpTopRight:
+            case WorldController.MoveType.JumpBackLeft:
+            case WorldController.MoveType.JumpBackRight:
+            case WorldController.MoveType.JumpFwdLeft:
+            case WorldController.MoveType.JumpFwdRight:
                 Reward(1f);
                 break;
         }
