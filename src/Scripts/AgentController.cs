@@ -223,6 +223,7 @@ public class AgentController : Agent
     }
     void Reward(float reward)
     {
+        AddReward(reward);
     }
     public override void Heuristic(in ActionBuffers actionsOut)
     {
