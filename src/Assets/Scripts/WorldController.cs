@@ -132,6 +132,7 @@ public class WorldController : MonoBehaviour
             if (Keyboard.current.spaceKey.wasPressedThisFrame) {
                 LocalUpdate();
             } else if (Keyboard.current.periodKey.wasPressedThisFrame) {
+                WhiteController.WriteSensorGrid();
             } else if (Keyboard.current.wKey.wasPressedThisFrame) {
                 WriteBoard();
             } else if (Keyboard.current.lKey.wasPressedThisFrame) {
