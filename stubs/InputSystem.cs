@@ -11,15 +11,10 @@ namespace UnityEngine.InputSystem
     public class InputAction
     {
         internal static readonly List<InputAction> Enabled = new List<InputAction>();
-        public readonly string name;
         readonly string binding;
         public event Action<CallbackContext> performed;
 
-        public InputAction(string name = null, string binding = null)
-        {
-            this.name = name;
-            this.binding = binding;
-        }
+        public InputAction(string name = null, string binding = null) => this.binding = binding;
 
         public void Enable() => Enabled.Add(this);
 
