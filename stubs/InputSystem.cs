@@ -46,11 +46,13 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; } = new Keyboard();
         public readonly KeyControl anyKey = new KeyControl(), spaceKey = new KeyControl(),
             periodKey = new KeyControl(), wKey = new KeyControl(), lKey = new KeyControl();
+        readonly Dictionary<string, KeyControl> keys;
+
+        Keyboard() => keys = new Dictionary<string, KeyControl> { ["space"] = spaceKey, ["."] = periodKey, ["w"] = wKey, ["l"] = lKey };
 
         // The typed line of this step presses its key for this step only.
         internal void Type(string line)
         {
-            var keys = new Dictionary<string, KeyControl> { ["space"] = spaceKey, ["."] = periodKey, ["w"] = wKey, ["l"] = lKey };
             foreach (KeyControl key in keys.Values)
                 key.wasPressedThisFrame = false;
             anyKey.wasPressedThisFrame = line != null && keys.ContainsKey(line);
