@@ -57,8 +57,8 @@ public class AgentTests : SceneTest
         Engine.Step();
         string line = File.ReadLines("log.txt").Last();
         Assert.StartsWith("TIMER:", line);
-        Assert.Contains(" periods=1 games=2 redScore=6 ", line);
-        Assert.Contains(" redReward=0.5 whiteReward=-0.5 redGames=1 ", line);
+        Assert.Contains(" periods=1 games=1 redScore=12 ", line);
+        Assert.Contains(" redReward=1 whiteReward=-1 redGames=1 ", line);
 
         Start(RedTakesTheLastPiece);
         Engine.MoveClock(61);

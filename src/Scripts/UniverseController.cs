@@ -9,7 +9,7 @@ public class UniverseController : MonoBehaviour
     public enum OpenModeEnum { Append, Overwrite };
     public string FileName = "log.txt";
     [HideInInspector] public float AvgMovesPerGame = 250;
-    int gameCount = 1;
+    int gameCount = 0;
     int RedScoreSum, WhiteScoreSum;
     float RedValidPctSum, WhiteValidPctSum;
     int totalPeriods = 0;
@@ -68,7 +68,7 @@ public class UniverseController : MonoBehaviour
             sw.WriteLine(output);
             Debug.Log(output);
             AvgMovesPerGame = (float)WhiteMovesSum / gameCount;
-            gameCount = 1;
+            gameCount = 0;
             RedScoreSum = 0;
             WhiteScoreSum = 0;
             RedValidPctSum = WhiteValidPctSum = 0F;
