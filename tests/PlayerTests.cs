@@ -20,7 +20,8 @@ public class PlayerTests : SceneTest
         Engine.Step("w");
         Assert.Contains("new string (\"--r-----\"),", File.ReadAllText("moves.txt"));
         Engine.Step("click 2 2");
-        Assert.Contains("Bad Person Move=MustBeKing", Output(() => Engine.Step("click 5 5")));
+        Assert.Contains("Bad Person Move=MustBeKing", Output(() => Engine.Step("click 1 1")));
+        Assert.Contains("Bad Person Move=CantJumpEmptySpot", Output(() => Engine.Step("click 4 4")));
         Assert.Same(red, world.Squares[18].Checkers);
 
         Engine.Step("click 3 3");
@@ -36,6 +37,17 @@ public class PlayerTests : SceneTest
         Assert.False(white.gameObject.activeSelf);
         Assert.True(world.Squares[32].Checkers.IsRed);
         Assert.Equal("11", world.RedScore.text);
+
+        // A click two squares to the right is no move: the king stays and takes nothing.
+        world = Start(new[] {
+            "--------", "--------", "--------",
+            "----R---",
+            "---w----",
+            "--------", "--------", "--------" }, "person");
+        Engine.Step("click 4 4");
+        Assert.Contains("Bad Person Move=InvalidSquare", Output(() => Engine.Step("click 6 4")));
+        Assert.True(world.Squares[36].Checkers.IsRed);
+        Assert.True(world.Squares[27].Checkers.IsWhite);
     }
 
     [Fact]

@@ -184,6 +184,7 @@ public class WorldController : MonoBehaviour
 
     bool PersonIsDone;
     public void SignalPersonIsDone(SquareController newSquareController) {
+        SquareController clickedSquareController = newSquareController;
         SquareController oldSquareController = CurrentPiece.CurrentSquare;
         int idx = newSquareController.Index - oldSquareController.Index;
         MoveType moveType = MoveType.JumpBackLeft;
@@ -216,7 +217,10 @@ public class WorldController : MonoBehaviour
 
         Debug.Log(oldSquareController.Index.ToString() + "->" + newSquareController.Index.ToString() + "=" + idx.ToString());
 
-        MoveReturn moveReturn = MoveTest(moveType, out oldSquareController, out newSquareController);
+        MoveReturn moveReturn = IsJump(moveType) ? JumpTest(moveType, out oldSquareController, out newSquareController) : MoveTest(moveType, out oldSquareController, out newSquareController);
+        if (moveReturn == MoveReturn.OK && newSquareController != clickedSquareController) {
+            moveReturn = MoveReturn.InvalidSquare;
+        }
         if (moveReturn != MoveReturn.OK) {
             Debug.Log("Bad Person Move=" + moveReturn.ToString());
             return;
