@@ -30,10 +30,9 @@ public class AgentController : Agent
 
     void InitGrids()
     {
-        List<ISensor> sensors = CallMethodInternal(this);
+        List<ISensor> sensors = GetSensors(this);
         var stackingSensor = (StackingSensor)sensors[0];
-        ISensor requestDecisionInternal = CallMethodInternal(stackingSensor);
-        gridSensorBase = (GridSensorBase)requestDecisionInternal;
+        gridSensorBase = (GridSensorBase)GetWrappedSensor(stackingSensor);
     }
     public void WriteSensorGrid()
     {
@@ -43,7 +42,7 @@ public class AgentController : Agent
         if (gridSensorBase == null)
             InitGrids();
 
-        var percepts = CallMethodInternal(gridSensorBase);
+        var percepts = GetPerceptionBuffer(gridSensorBase);
         WriteSensorSection(percepts);
     }
 
@@ -84,23 +83,21 @@ public class AgentController : Agent
         Debug.Log(side + " count=" + count);
     }
 
-    public static float[] CallMethodInternal(GridSensorBase obj)
+    public static float[] GetPerceptionBuffer(GridSensorBase obj)
     {
         return (float[])typeof(GridSensorBase).GetField("m_PerceptionBuffer",
             BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
     }
 
-    public static List<ISensor> CallMethodInternal(Agent obj)
+    public static List<ISensor> GetSensors(Agent obj)
     {
-        var x = (List<ISensor>)typeof(Agent).GetField("sensors",
+        return (List<ISensor>)typeof(Agent).GetField("sensors",
             BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
-        return x;
     }
-    public static ISensor CallMethodInternal(StackingSensor obj)
+    public static ISensor GetWrappedSensor(StackingSensor obj)
     {
-        var x = (ISensor)typeof(StackingSensor).GetField("m_WrappedSensor",
+        return (ISensor)typeof(StackingSensor).GetField("m_WrappedSensor",
             BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
-        return x;
     }
 
     public static T CreateInstance<T>(params object[] args)
