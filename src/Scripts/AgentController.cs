@@ -56,19 +56,19 @@ public class AgentController : Agent
             values += f[i - 1].ToString();
             if ((i % 4) == 0)
             {
-                string varone;
+                string cell;
                 if (values.Equals("1000"))
-                    varone = "RP";
+                    cell = "RP";
                 else if (values.Equals("0100"))
-                    varone = "RK";
+                    cell = "RK";
                 else if (values.Equals("0010"))
-                    varone = "WP";
+                    cell = "WP";
                 else if (values.Equals("0001"))
-                    varone = "WK";
+                    cell = "WK";
                 else
-                    varone = "    ";
+                    cell = "    ";
 
-                tot += varone + "/";
+                tot += cell + "/";
                 values = "";
             }
             if (i % 32 == 0)
@@ -179,11 +179,10 @@ public class AgentController : Agent
 
         if (WorldController.Stepping || WorldController.PersonIsPlaying)
         {
-            using StreamWriter sr = File.AppendText(@"trace.txt");
-            string s0 = (checker.Side == SideEnum.White) ? "" : "   ";
+            using StreamWriter sw = File.AppendText(@"trace.txt");
+            string sep = (checker.Side == SideEnum.White) ? "" : "   ";
             int snum2 = checker.CurrentSquare.Index;
-            var xx = $"{snum}/{snum2}/{dir}";
-            sr.WriteLine($"{checker.name} {s0}{xx}");
+            sw.WriteLine($"{checker.name} {sep}{snum}/{snum2}/{dir}");
         }
         int takenAfter = worldController.GetCountOfJumps(OtherSide);
         if (takenAfter > takenBefore)
