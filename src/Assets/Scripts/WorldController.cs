@@ -482,10 +482,10 @@ public class WorldController : MonoBehaviour
     }
 
     private bool CanBothSidesMove() {
-        int nWhite = GetAllLegalMoves(AgentController.SideEnum.Red).Count;
-        int nRed = GetAllLegalMoves(AgentController.SideEnum.White).Count;
+        int nRed = GetAllLegalMoves(AgentController.SideEnum.Red).Count;
+        int nWhite = GetAllLegalMoves(AgentController.SideEnum.White).Count;
 
-        if (nWhite == 0 || nRed == 0) {
+        if (nRed == 0 || nWhite == 0) {
             return false;
         } else {
             return true;
