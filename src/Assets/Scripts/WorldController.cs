@@ -99,17 +99,8 @@ public class WorldController : MonoBehaviour
 
         Squares = GetComponentsInChildren<SquareController>();
         Array.Sort(Squares, delegate(SquareController m, SquareController n) {
-            string mstr = m.name;
-            int mlen = mstr.Length;
-            int start = 4;
-            int len = mlen - start;
-            short mm = Int16.Parse(mstr.Substring(start, len));
-
-            string nstr = n.name;
-            int nlen = nstr.Length;
-            start = 4;
-            len = nlen - start;
-            short nn = Int16.Parse(nstr.Substring(start, len));
+            short mm = Int16.Parse(m.name.Substring(4));
+            short nn = Int16.Parse(n.name.Substring(4));
 
             return mm-nn;
         } );
