@@ -80,7 +80,7 @@ public class UniverseController : MonoBehaviour
     public void OnEpisodeEnd(int RedPiecesTaken, int WhitePiecesTaken,
      float RedValidPct, float WhiteValidPct, int redMoves, int whiteMoves,
      float redReward, float whiteReward, int redGameCount, int whiteGameCount,
-     int DrawCountGame, int ExpiredGameCount)
+     int DrawGameCount, int ExpiredGameCount)
     {
         RedScoreSum += RedPiecesTaken;
         WhiteScoreSum += WhitePiecesTaken;
@@ -92,7 +92,7 @@ public class UniverseController : MonoBehaviour
         WhiteRewardSum += whiteReward;
         RedGameCountSum += redGameCount;
         WhiteGameCountSum += whiteGameCount;
-        DrawGameCountSum += DrawCountGame;
+        DrawGameCountSum += DrawGameCount;
         ExpiredGameCountSum += ExpiredGameCount;
         gameCount++;
     }
